@@ -146,6 +146,8 @@ namespace ATSetup.Tests
         [Fact]
         public void serialPortSendsAndLogsReplies()
         {
+            File.Delete("/tmp/atsetupA"); // a killed socat leaves its links
+            File.Delete("/tmp/atsetupB");
             var socat = Process.Start("socat", "pty,raw,echo=0,link=/tmp/atsetupA pty,raw,echo=0,link=/tmp/atsetupB");
             try
             {
