@@ -156,7 +156,7 @@ namespace ATSetup
 
         private void search_Click(object sender, EventArgs e)
         {
-            ipEndPointAll = new IPEndPoint(IPAddress.Parse(ConfigurationManager.AppSettings["broadcast"]), int.Parse(netPort.Text));
+            ipEndPointAll = new IPEndPoint(IPAddress.Parse(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["broadcast"].Value), int.Parse(netPort.Text));
             sendButton(keyWords.Text, true);
         }
 

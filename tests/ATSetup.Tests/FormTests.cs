@@ -190,7 +190,6 @@ namespace ATSetup.Tests
             Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             config.AppSettings.Settings["broadcast"].Value = "127.0.0.1";
             config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
             using (var module = new Module())
             {
                 form.conType.SelectedIndex = 1;
