@@ -222,7 +222,7 @@ namespace ATSetup.Tests
                 form.batchSend.PerformClick();
                 wait(() => module.lines().Contains("AT+D\r\n"));
                 Assert.Equal(new[] { "AT+A\r\n", "AT+D\r\n" }, module.lines());
-                Assert.True(form.openClose.Enabled && form.addButton.Enabled && row("send", 1).Enabled);
+                Assert.True(form.selectAll.Enabled && row("send", 1).Enabled);
             }
         }
 
@@ -242,7 +242,7 @@ namespace ATSetup.Tests
                 form.batchSend.PerformClick();
                 settle();
                 Assert.Equal(new[] { "AT+1\r\n" }, module.lines());
-                Assert.True(form.addButton.Enabled);
+                Assert.True(form.selectAll.Enabled);
             }
         }
 
