@@ -195,10 +195,10 @@ namespace ATSetup
             {
                 return;
             }
-            Button bt = new Button { Name = "custom" + n, Text = atText.Text, Size = new Size(130, 30), BackColor = Color.LightGray };
-            bt.Location = new Point(n % 2 == 1 ? 5 : 140, n <= 2 ? 12 : 43);
-            bt.Click += bt_click;
-            custom.Controls.Add(bt);
+            Button customButton = new Button { Name = "custom" + n, Text = atText.Text, Size = new Size(130, 30), BackColor = Color.LightGray };
+            customButton.Location = new Point(n % 2 == 1 ? 5 : 140, n <= 2 ? 12 : 43);
+            customButton.Click += bt_click;
+            custom.Controls.Add(customButton);
             atText.Tag = n.ToString();
         }
 

@@ -147,15 +147,15 @@ namespace wifi232
                             break;
                     }
 
-                    Button bt0Ate = new Button();
-                    bt0Ate.Size = new System.Drawing.Size(130, 30);
-                    bt0Ate.Location = new System.Drawing.Point(x, y);
-                    bt0Ate.Text = config.AppSettings.Settings["custom" + i].Value;
-                    bt0Ate.Name = "custom" + i.ToString();
-                    bt0Ate.BackColor = System.Drawing.Color.LightGray;
-                    form.custom.Controls.Add(bt0Ate);
+                    Button customButton = new Button();
+                    customButton.Size = new System.Drawing.Size(130, 30);
+                    customButton.Location = new System.Drawing.Point(x, y);
+                    customButton.Text = config.AppSettings.Settings["custom" + i].Value;
+                    customButton.Name = "custom" + i.ToString();
+                    customButton.BackColor = System.Drawing.Color.LightGray;
+                    form.custom.Controls.Add(customButton);
 
-                    bt0Ate.Click += form.bt_click;
+                    customButton.Click += form.bt_click;
 
                 }
                 // atText.Tag ends up holding customNum, which saveConfig writes back as the count.
