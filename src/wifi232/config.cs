@@ -106,7 +106,7 @@ namespace wifi232
                 {
                     var ch = c as CheckBox;
                     // Any value other than exactly "true" leaves the box unchecked.
-                    ch.Checked = (config.AppSettings.Settings[ch.Name].Value == "true" ? true : false);                    
+                    ch.Checked = config.AppSettings.Settings[ch.Name].Value == "true";                    
                 }
             }
            
@@ -131,11 +131,11 @@ namespace wifi232
                     {
                         case 1:
                             x = 5;
-                            y = 20 - 8;
+                            y = 12;
                             break;
                         case 2:
                             x = 140;
-                            y = 20 - 8;
+                            y = 12;
                             break;
                         case 3:
                             x = 5;
