@@ -16,8 +16,8 @@ namespace wifi232
         /// </summary>
         public static void changeBoxTag(Form1 form, Object sender, TextBox sendbox)
         {
-            var sd = sender as System.Windows.Forms.CheckBox;
-            if(sd.Checked){
+            var checkBox = sender as CheckBox;
+            if(checkBox.Checked){
                 sendbox.Tag = 1;
             }
             else
@@ -200,7 +200,7 @@ namespace wifi232
         /// </summary>
         internal static void changeButton(string v, Form1 form)
         {
-            var tv = v == "1" ? false : true;
+            var enabled = v != "1";
             foreach (Control c in form.Controls)
             {
                 if (c is Button)
@@ -209,21 +209,21 @@ namespace wifi232
                     { 
                         continue;
                     }
-                    c.Enabled = tv;
+                    c.Enabled = enabled;
                 }
             }
             foreach (Control c in form.custom.Controls)
             {
                 if (c is Button)
                 {
-                    c.Enabled = tv;
+                    c.Enabled = enabled;
                 }
             }
             foreach (Control c in form.commonOprate.Controls)
             {
                 if (c is Button)
                 {
-                    c.Enabled = tv;
+                    c.Enabled = enabled;
                 }
             }
         }
