@@ -80,11 +80,11 @@ namespace wifi232
                             }
                             // Only send boxes that are ticked (Tag "1") and not empty are sent.
                             // Each one gets a CRLF line ending.
-                            if ((c) is TextBox && c.Name.Contains("sendBox") && (c.Tag.ToString() == "1" && c.Text != ""))
+                            if (c is TextBox && c.Name.Contains("sendBox") && (c.Tag.ToString() == "1" && c.Text != ""))
                             {
                                 form.sendButton(c.Text + "\r\n", false);
                                 form.sendFlag = false;
-                                float tm = Environment.TickCount;
+                                int tm = Environment.TickCount;
 
                                 while (!form.sendFlag)
                                 {

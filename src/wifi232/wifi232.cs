@@ -48,8 +48,7 @@ namespace wifi232
     {
         public static void udpSend(Form1 form, string data_string, string broadcast)
         {
-            Byte[] byteData = null;
-            byteData = Encoding.UTF8.GetBytes(data_string);
+            Byte[] byteData = Encoding.UTF8.GetBytes(data_string);
             // Clients are rebuilt on every call because each one is closed after a single send
             // below.
             network.getNetwork(form);
