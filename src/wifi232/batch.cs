@@ -125,9 +125,10 @@ namespace wifi232
                                     }
                                 }
                                 tm = Environment.TickCount;
-                                // This is the pause between lines, in milliseconds. Int32.Parse
-                                // throws if delayTime is not a whole number.
-                                while (Math.Abs(Environment.TickCount - tm) < Int32.Parse(form.delayTime.Text))
+                                // This is the pause between lines, in milliseconds. A delayTime
+                                // that is not a whole number gives no pause.
+                                Int32.TryParse(form.delayTime.Text, out int delay);
+                                while (Math.Abs(Environment.TickCount - tm) < delay)
                                 {
                                     Application.DoEvents();
                                 }

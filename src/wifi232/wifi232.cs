@@ -26,13 +26,13 @@ namespace wifi232
                         ipAddress = ip.Address;
                     }
                 }
-                //create network interface
-                IPEndPoint ipEndPointNetwork = new IPEndPoint(ipAddress, 8001);
                 // For sending
                 try
                 {
-                    // Slots follow interface order, so the array needs one per interface. If
-                    // binding to port 8001 fails, the slot keeps its old client.
+                    //create network interface
+                    IPEndPoint ipEndPointNetwork = new IPEndPoint(ipAddress, 8001);
+                    // Slots follow interface order, so the array needs one per interface. If no address is
+                    // known yet or binding to port 8001 fails, the slot keeps its old client.
                     form.udpClientSend[index] = new UdpClient(ipEndPointNetwork);
                 }
                 catch (Exception e)

@@ -217,6 +217,7 @@ namespace ATSetup.Tests
             using (var module = new Module())
             {
                 connect(module);
+                form.delayTime.Text = ""; // left empty: no pause
                 rows("AT+A", null, "", "AT+D");
                 row("sendBox", 2).Text = "AT+B";
                 form.batchSend.PerformClick();
